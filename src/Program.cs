@@ -43,7 +43,7 @@ namespace dpclatency
         private static readonly Lock _maxLock = new();
 
         // Concurrency collections
-        private static readonly ConcurrentQueue<string> _logMessages = [];
+        internal static readonly ConcurrentQueue<string> _logMessages = [];
         private static readonly ConcurrentDictionary<ulong, string> _routineToDriverCache = [];
         private static readonly ConcurrentBag<ModuleInfo> _loadedModules = [];
         /// <summary>
@@ -168,7 +168,7 @@ namespace dpclatency
             };
             // ImageLoad is enabled so drivers loaded after startup can still be resolved by
             // address.
-            session.EnableKernelProvider(KernelTraceEventParser.Keywords.ImageLoad | KernelTraceEventParser.Keywords.DPC | KernelTraceEventParser.Keywords.Interrupt);
+            session.EnableKernelProvider(KernelTraceEventParser.Keywords.ImageLoad | KernelTraceEventParser.Keywords.DeferedProcedureCalls | KernelTraceEventParser.Keywords.Interrupt);
 
             // Ensure cleanup on exit or Ctrl+C
             AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
@@ -281,7 +281,7 @@ namespace dpclatency
         }
 
         // Unified handler for ETW events
-        private static void OnKernelAll(TraceEvent data)
+        internal static void OnKernelAll(TraceEvent data)
         {
             // Handle DPC events
             if (data is DPCTraceData dpcData && (dpcData.OpcodeName == "DPC" || dpcData.OpcodeName == "TimerDPC" || dpcData.OpcodeName == "ThreadDPC"))
@@ -364,7 +364,7 @@ namespace dpclatency
         }
 
         // Handler for image load events
-        private static void OnImageLoad(ImageLoadTraceData data)
+        internal static void OnImageLoad(ImageLoadTraceData data)
         {
             string moduleName = data.FileName ?? "Unknown";
             if (!string.IsNullOrEmpty(moduleName))
@@ -695,7 +695,7 @@ namespace dpclatency
             }
         }
 
-        private static void PrintStats()
+        internal static void PrintStats()
         {
             lock (_maxLock)
             {
@@ -779,7 +779,7 @@ namespace dpclatency
             }
         }
 
-        private static void PrintFinalStats()
+        internal static void PrintFinalStats()
         {
             // This runs after the timer is disposed, so messages queued here are never printed.
             lock (_maxLock)
