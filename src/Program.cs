@@ -284,7 +284,7 @@ namespace dpclatency
         internal static void OnKernelAll(TraceEvent data)
         {
             // Handle DPC events
-            if (data is DPCTraceData dpcData && (dpcData.OpcodeName == "DPC" || dpcData.OpcodeName == "TimerDPC" || dpcData.OpcodeName == "ThreadDPC"))
+            if (data is DPCTraceData dpcData && (dpcData.OpcodeName == "DPC" || dpcData.OpcodeName == "TimerDPC" || dpcData.OpcodeName == "ThreadedDPC"))
             {
                 Interlocked.Increment(ref _totalEvents);
                 // ElapsedTimeMSec is in milliseconds; times 1000 gives microseconds, so 0.75 ms
@@ -294,9 +294,9 @@ namespace dpclatency
                 ulong baseAddress, moduleSize;
                 string version;
                 string driverName = GetDriverName(dpcData.Routine, out baseAddress, out moduleSize, out version);
-                // Any DPC opcode other than TimerDPC or ThreadDPC is counted as a plain DPC. These
+                // Any DPC opcode other than TimerDPC or ThreadedDPC is counted as a plain DPC. These
                 // strings are the keys shared by every dictionary and the max-duration switch.
-                string eventType = dpcData.OpcodeName == "TimerDPC" ? "TimerDPC" : dpcData.OpcodeName == "ThreadDPC" ? "ThreadDPC" : "DPC";
+                string eventType = dpcData.OpcodeName == "TimerDPC" ? "TimerDPC" : dpcData.OpcodeName == "ThreadedDPC" ? "ThreadDPC" : "DPC";
                 // With no owning module the base is zero and the raw routine address serves as the
                 // offset. An address of 0xFFFFF80012345678 in a module based at 0xFFFFF80012340000
                 // gives offset 0x5678.
@@ -308,9 +308,9 @@ namespace dpclatency
                 UpdateMaxDuration(micros, driverName, dpcData.Routine, baseAddress, eventType);
 
                 double warningThreshold = dpcData.OpcodeName == "TimerDPC" ? TIMER_DPC_WARNING_THRESHOLD :
-                                         dpcData.OpcodeName == "ThreadDPC" ? THREAD_DPC_WARNING_THRESHOLD : DPC_WARNING_THRESHOLD;
+                                         dpcData.OpcodeName == "ThreadedDPC" ? THREAD_DPC_WARNING_THRESHOLD : DPC_WARNING_THRESHOLD;
                 double criticalThreshold = dpcData.OpcodeName == "TimerDPC" ? TIMER_DPC_CRITICAL_THRESHOLD :
-                                          dpcData.OpcodeName == "ThreadDPC" ? THREAD_DPC_CRITICAL_THRESHOLD : DPC_CRITICAL_THRESHOLD;
+                                          dpcData.OpcodeName == "ThreadedDPC" ? THREAD_DPC_CRITICAL_THRESHOLD : DPC_CRITICAL_THRESHOLD;
                 if (micros >= warningThreshold)
                 {
                     // The key leaves out the driver, so the same offset in two different drivers

@@ -38,6 +38,16 @@ namespace dpclatency
         }
 
         [Fact]
+        public void LongThreadedDpcIsCriticalAndTheThreadDpcMaximum()
+        {
+            _kernel.ImageLoad(0xFFFFF80052340000, 0x10000, @"\SystemRoot\system32\drivers\t.sys");
+            _kernel.Dpc(ThreadedDpc, 0xFFFFF80052340100, 1200);
+
+            Assert.Contains(Program._logMessages, m => m.StartsWith("CRITICAL:") && m.Contains("[ThreadDPC]") && m.Contains("Driver: t.sys"));
+            Assert.Contains("ThreadDPC Max: 1200.00 μs (Driver: t.sys", Capture(Program.PrintFinalStats));
+        }
+
+        [Fact]
         public void ImageLoadsTakeKernelModulesAndReloadsMoveThem()
         {
             _kernel.ImageLoad(0x00007FF612340000, 0x10000, @"\SystemRoot\system32\user.dll");
