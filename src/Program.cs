@@ -46,11 +46,7 @@ namespace dpclatency
         internal static readonly ConcurrentQueue<string> _logMessages = [];
         private static readonly ConcurrentDictionary<ulong, string> _routineToDriverCache = [];
         private static readonly ConcurrentBag<ModuleInfo> _loadedModules = [];
-        /// <summary>
-        /// Keyed by event type and offset only, not driver; rows merge across drivers that share an
-        /// offset.
-        /// </summary>
-        private static readonly ConcurrentDictionary<(string EventType, ulong Offset), EventInfo> _thresholdEvents = [];
+        private static readonly ConcurrentDictionary<(string Driver, string EventType, ulong Offset), EventInfo> _thresholdEvents = [];
         private static readonly ConcurrentDictionary<(string Driver, string EventType, ulong Offset), int> _driverEventCounts = [];
         private static readonly ConcurrentDictionary<(string Driver, string EventType, ulong Offset), DurationMax> _driverEventDurations = [];
 
@@ -313,9 +309,7 @@ namespace dpclatency
                                           dpcData.OpcodeName == "ThreadedDPC" ? THREAD_DPC_CRITICAL_THRESHOLD : DPC_CRITICAL_THRESHOLD;
                 if (micros >= warningThreshold)
                 {
-                    // The key leaves out the driver, so the same offset in two different drivers
-                    // shares one entry, and the first driver seen is the one shown.
-                    var key = (eventType, offset);
+                    var key = (driverName, eventType, offset);
                     _thresholdEvents.AddOrUpdate(key,
                         new EventInfo(micros, driverName, dpcData.Routine, offset, version, micros >= criticalThreshold),
                         (k, existing) => { existing.Update(micros, micros >= criticalThreshold); return existing; });
@@ -347,7 +341,7 @@ namespace dpclatency
                 double criticalThreshold = INTERRUPT_CRITICAL_THRESHOLD;
                 if (micros >= warningThreshold)
                 {
-                    var key = (eventType, offset);
+                    var key = (driverName, eventType, offset);
                     _thresholdEvents.AddOrUpdate(key,
                         new EventInfo(micros, driverName, isrData.Routine, offset, version, micros >= criticalThreshold),
                         (k, existing) => { existing.Update(micros, micros >= criticalThreshold); return existing; });
@@ -808,7 +802,7 @@ namespace dpclatency
                         EventType = kv.Key.EventType,
                         Offset = kv.Key.Offset,
                         TotalCount = kv.Value,
-                        EventInfo = _thresholdEvents.TryGetValue((kv.Key.EventType, kv.Key.Offset), out var info) ? info : null,
+                        EventInfo = _thresholdEvents.TryGetValue((kv.Key.Driver, kv.Key.EventType, kv.Key.Offset), out var info) ? info : null,
                         MaxDuration = _driverEventDurations.TryGetValue((kv.Key.Driver, kv.Key.EventType, kv.Key.Offset), out var max) ? max.Max : 0
                     })
                     .Select(e => new

@@ -88,6 +88,17 @@ namespace dpclatency
             Assert.Matches(@"\| f\.sys +\| Interrupt +\| 0x10 +\| 5000\.00 µs .*\| 1 +\| 2 +\|", report);
         }
 
+        [Fact]
+        public void DriversSharingAnOffsetKeepRowsOfTheirOwn()
+        {
+            _kernel.ImageLoad(0xFFFFF800B2340000, 0x10000, @"\SystemRoot\system32\drivers\a.sys");
+            _kernel.ImageLoad(0xFFFFF800C2340000, 0x10000, @"\SystemRoot\system32\drivers\b.sys");
+            _kernel.Dpc(Dpc, 0xFFFFF800B2345678, 750);
+            _kernel.Dpc(Dpc, 0xFFFFF800C2345678, 300);
+
+            Assert.Matches(@"\| b\.sys +\| DPC +\| 0x5678 +\| 300\.00 µs +\| 0xFFFFF800C2345678 ", Capture(Program.PrintFinalStats));
+        }
+
         private static string Capture(Action print)
         {
             TextWriter console = Console.Out;
