@@ -115,7 +115,7 @@ namespace dpclatency
 
             public void Update(double duration, bool isCritical)
             {
-                Duration = duration;
+                Duration = Math.Max(Duration, duration);
                 if (isCritical && duration > MaxCriticalDuration)
                 {
                     MaxCriticalDuration = duration;

@@ -99,6 +99,16 @@ namespace dpclatency
             Assert.Matches(@"\| b\.sys +\| DPC +\| 0x5678 +\| 300\.00 µs +\| 0xFFFFF800C2345678 ", Capture(Program.PrintFinalStats));
         }
 
+        [Fact]
+        public void RowOfWarningsOnlyShowsItsLongestDuration()
+        {
+            _kernel.ImageLoad(0xFFFFF800D2340000, 0x10000, @"\SystemRoot\system32\drivers\m.sys");
+            _kernel.Dpc(Dpc, 0xFFFFF800D2340400, 750);
+            _kernel.Dpc(Dpc, 0xFFFFF800D2340400, 600);
+
+            Assert.Matches(@"\| m\.sys +\| DPC +\| 0x400 +\| 750\.00 µs", Capture(Program.PrintFinalStats));
+        }
+
         private static string Capture(Action print)
         {
             TextWriter console = Console.Out;
