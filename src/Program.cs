@@ -143,9 +143,8 @@ namespace dpclatency
         {
             string version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0.0";
             string title = "DPC Latency Checker " + version;
-            // If the window is narrower than the title this is negative, and new string would
-            // throw.
-            int padLeft = (Console.WindowWidth - title.Length) / 2;
+            // A window narrower than the title gets it unpadded.
+            int padLeft = Math.Max(0, (Console.WindowWidth - title.Length) / 2);
             Console.WriteLine(new string(' ', padLeft) + title);
 
             if (TraceEventSession.IsElevated() == false)
