@@ -450,7 +450,7 @@ namespace dpclatency
                         }
                         break;
                     }
-                    else if (status == 0xC0000004) // STATUS_INFO_LENGTH_MISMATCH
+                    else if (status == unchecked((int)0xC0000004)) // STATUS_INFO_LENGTH_MISMATCH
                     {
                         Marshal.FreeHGlobal(buffer);
                         // The returned length is the size the call needed; the extra 1024 bytes
