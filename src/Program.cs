@@ -219,8 +219,9 @@ namespace dpclatency
                 // address adds an entry.
                 _routineToDriverCache.Clear();
                 // This is read before draining, so the stats table prints only when something was
-                // queued during the last period.
-                bool hadLogs = !_logMessages.IsEmpty;
+                // queued during the last period. Debug lines, which PrintStats queues itself, don't
+                // count, or one unresolved row would reprint the table on every tick.
+                bool hadLogs = _logMessages.Any(m => !m.StartsWith("[Debug]"));
                 while (_logMessages.TryDequeue(out var msg))
                 {
                     if (msg.StartsWith("WARNING:"))
@@ -265,6 +266,11 @@ namespace dpclatency
             finally
             {
                 loggingTimer.Dispose();
+                // Lines queued since the last tick are printed before the final statistics.
+                while (_logMessages.TryDequeue(out var msg))
+                {
+                    Console.WriteLine(msg);
+                }
                 PrintFinalStats();
             }
 
