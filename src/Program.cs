@@ -845,7 +845,7 @@ namespace dpclatency
                         if (numEndVersion >= 0) version = version.Substring(0, numEndVersion);
 
                         // Rebuild routine, baseAddress, and version if any is N/A
-                        if ((e.Routine == 0 || e.BaseAddress == 0 || version == "N/A"))
+                        if (e.Routine == 0 || e.BaseAddress == 0 || version == "N/A")
                         {
                             // The routine is rebuilt as base plus offset; a zero base gives no
                             // candidate and the row keeps its N/A cells.
